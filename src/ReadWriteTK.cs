@@ -97,14 +97,30 @@ namespace TouchKeyData
         [DllImport("TKInterface.dll", EntryPoint = "SetDebugVersion", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl), ]
         public static extern bool SetDebugVersion();
         
+        /// <summary>
+        /// Writes the loaded configuration (tk) to filename in the form LoadFromXmlGlobal reads.
+        /// An exception leaves its message in errorString.
+        /// </summary>
         public void SaveToXml(string filename)
         {
-
+            try
+            {
+                using (System.IO.FileStream stream = new System.IO.FileStream(filename, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.Read))
+                {
+                    new XmlSerializer(typeof(TouchKey)).Serialize(stream, tk);
+                }
+            }
+            catch (Exception e)
+            {
+                errorString = e.Message;
+            }
         }
 
         /// <summary>
         /// Reads touchkey.xml into tk and rebuilds the per-device arrays. The file is opened shared
-        /// for reading and byte-range locked while it is read. Returns false when the root element
+        /// for reading and byte-range locked while it is read; it is opened with write access
+        /// because Mono takes the lock as a write lock, which a read-only handle cannot hold.
+        /// Returns false when the root element
         /// does not fit TouchKey, when building the arrays fails, or on any exception, with the
         /// message left in errorString.
         /// </summary>
@@ -115,7 +131,7 @@ namespace TouchKeyData
             bool isSate;
             try
             {
-                stream = new System.IO.FileStream(filename, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
+                stream = new System.IO.FileStream(filename, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read);
                   
                 stream.Lock(0, stream.Length);
                 
@@ -174,7 +190,7 @@ namespace TouchKeyData
             bool isSate;
             try
             {
-                System.IO.FileStream stream = new System.IO.FileStream(filename, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
+                System.IO.FileStream stream = new System.IO.FileStream(filename, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read);
                
                 stream.Lock(0, stream.Length);
                 
@@ -228,7 +244,7 @@ namespace TouchKeyData
             bool isSate;
             try
             {
-                System.IO.FileStream stream = new System.IO.FileStream(filename, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
+                System.IO.FileStream stream = new System.IO.FileStream(filename, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read);
 
                 stream.Lock(0, stream.Length);
 
@@ -282,7 +298,7 @@ namespace TouchKeyData
             bool isSate;
             try
             {
-                System.IO.FileStream stream = new System.IO.FileStream(filename, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
+                System.IO.FileStream stream = new System.IO.FileStream(filename, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read);
                               
                 stream.Lock(0, stream.Length);
                 xr2 = new XmlTextReader(stream);
@@ -647,7 +663,7 @@ namespace TouchKeyData
                         // Each key of a button is written into its own unmanaged block at offset
                         // iKey * sizeof(BUTTON_KEY). That block's address goes into the button's
                         // TouchValue before the button itself is copied out.
-                        IntPtr p2 = new IntPtr(pArrKey.ToInt32() +
+                        IntPtr p2 = new IntPtr(pArrKey.ToInt64() +
                             iKey * Marshal.SizeOf(typeof(BUTTON_KEY)));
 
                         // false is passed because the target memory was just allocated and holds
@@ -658,7 +674,7 @@ namespace TouchKeyData
 
                     }
                     trButton[ii].TouchValue = pArrKey;
-                    IntPtr p = new IntPtr(pArr.ToInt32() + (ii * num));
+                    IntPtr p = new IntPtr(pArr.ToInt64() + (ii * num));
                     // The button is copied only after TouchValue has been set, so the unmanaged
                     // copy carries the key block's address.
                     Marshal.StructureToPtr(trButton[ii], p, false);
@@ -780,7 +796,7 @@ namespace TouchKeyData
                     }
 
 
-                    IntPtr p2 = new IntPtr(pArrGraph.ToInt32() +
+                    IntPtr p2 = new IntPtr(pArrGraph.ToInt64() +
                        ii * Marshal.SizeOf(typeof(GRAPHIC_DATA)));
 
                     Marshal.StructureToPtr(par_graphic[DeviceIndex][GraphicIndex].graphic_data[ii], p2, false);
@@ -934,7 +950,7 @@ namespace TouchKeyData
                     // textmode has no Specified flag here and is always copied.
                     par_text[DeviceIndex][TextIndex].text_data[ii].textmode = txt.textfield[ii].textmode;
 
-                    IntPtr p2 = new IntPtr(pArrText.ToInt32() +
+                    IntPtr p2 = new IntPtr(pArrText.ToInt64() +
                         ii * Marshal.SizeOf(typeof(TEXT_DATA)));
 
                     Marshal.StructureToPtr(par_text[DeviceIndex][TextIndex].text_data[ii], p2, false);
@@ -2083,7 +2099,7 @@ namespace TouchKeyData
             System.IO.FileStream stream = null;
             try
             {
-                stream = new System.IO.FileStream(fileStr, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
+                stream = new System.IO.FileStream(fileStr, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite, System.IO.FileShare.ReadWrite);
 
                 stream.Lock(0, stream.Length);
                 xr2 = new XmlTextReader(stream);

@@ -98,4 +98,116 @@ namespace TouchKeyData
         public UInt16 index;
         public bool isAnimated;
     }
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    public struct LCD_DATA
+    {
+        /// <summary>
+        /// Pre-filled to 256 characters by the caller; the driver writes the device's HID path into it.
+        /// </summary>
+        public string Hid_Path;
+        public string SerialNumber;
+        public UInt16 NumberOfLayers;
+        public UInt16 NumberOfGraphics;
+        public UInt16 NumberOfTextfields;
+        public Byte Backlight;
+        public Byte Contrast;
+        public int LCDHandle;
+        public UInt16 activeLayerIndex;
+    }
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    public struct KEYBOARD_DATA
+    {
+        public string Hid_Path;
+        public string SerialNumber;
+        public int KeyboardHandle;
+    }
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    public struct LAYER_DATA
+    {
+        public UInt16 index;
+        public string name;
+        public UInt16 poskey;
+        public UInt16 numOfButtons;
+        public BUTTON_DATA[] buttonData;
+    }
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    public struct LAYER_DATA_TRANS
+    {
+        public UInt16 index;
+        public string name;
+        public UInt16 poskey;
+        public UInt16 numOfButtons;
+        /// <summary>
+        /// Points to numOfButtons BUTTON_DATA_TRANS entries laid out back to back in unmanaged memory.
+        /// </summary>
+        public IntPtr buttonData;
+    }
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    public struct GRAPHIC
+    {
+        public bool erasedisplay;
+        public UInt16 keytostart;
+        public string name;
+        public string showinlayer;
+        public UInt16 NumberOfGraphicData;
+        public GRAPHIC_DATA[] graphic_data;
+    }
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    public struct GRAPHIC_TRANS
+    {
+        public bool erasedisplay;
+        public UInt16 keytostart;
+        public string name;
+        public string showinlayer;
+        public UInt16 NumberOfGraphicData;
+        /// <summary>
+        /// Points to NumberOfGraphicData GRAPHIC_DATA entries laid out back to back in unmanaged memory.
+        /// </summary>
+        public IntPtr graphic_data;
+    }
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    public struct TEXT
+    {
+        public bool erasedisplay;
+        public UInt16 keytostart;
+        public string name;
+        public string showinlayer;
+        public UInt16 NumberOfTextData;
+        public TEXT_DATA[] text_data;
+    }
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    public struct TEXT_TRANS
+    {
+        public bool erasedisplay;
+        public UInt16 keytostart;
+        public string name;
+        public string showinlayer;
+        public UInt16 NumberOfTextData;
+        /// <summary>
+        /// Points to NumberOfTextData TEXT_DATA entries laid out back to back in unmanaged memory.
+        /// </summary>
+        public IntPtr text_data;
+    }
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    public struct TEXT_DATA
+    {
+        public UInt16 xPixel;
+        public UInt16 yPixel;
+        public UInt16 wPixel;
+        public UInt16 hPixel;
+        public Byte font;
+        public Byte textmode;
+        public bool inverse;
+        public bool setunderline;
+        public string text;
+    }
 }
