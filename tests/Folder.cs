@@ -81,13 +81,17 @@ namespace TouchKeyData.Tests
         /// <summary>Waits up to ten seconds for the driver's log to hold text.</summary>
         public bool DriverReceives(string text)
         {
-            for (int i = 0; i < 100; i++)
+            return WaitFor(() => DriverLog.Contains(text));
+        }
+
+        /// <summary>Waits up to ten seconds for condition to hold.</summary>
+        public static bool WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 100 && !condition(); i++)
             {
-                if (DriverLog.Contains(text))
-                    return true;
                 Thread.Sleep(100);
             }
-            return false;
+            return condition();
         }
 
         public void Dispose()
