@@ -2244,7 +2244,7 @@ namespace TouchKeyData
 
             
 
-            watcher.Path = pathXml;
+            watcher.Path = System.IO.Path.Combine(curDir, "xml");
 
             watcher.NotifyFilter = System.IO.NotifyFilters.LastWrite;
             watcher.Filter = "*.xml";
