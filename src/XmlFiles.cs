@@ -81,22 +81,11 @@ namespace TouchKeyData
         public LayerButton[] buttons;
     }
 
-    public class LayerButton
+    /// <summary>
+    /// Where a button or text field stands on the display, in pixels.
+    /// </summary>
+    public class Area
     {
-        [XmlAttribute]
-        public string text;
-        [XmlAttribute]
-        public string startlayer;
-
-        [XmlAttribute]
-        public bool beep;
-        [XmlIgnore]
-        public bool beepSpecified;
-        [XmlAttribute]
-        public UInt16 beepfreq;
-        [XmlAttribute]
-        public UInt16 beepduration;
-
         [XmlAttribute]
         public UInt16 xpixel;
         [XmlIgnore]
@@ -113,6 +102,23 @@ namespace TouchKeyData
         public UInt16 hpixel;
         [XmlIgnore]
         public bool hpixelSpecified;
+    }
+
+    public class LayerButton : Area
+    {
+        [XmlAttribute]
+        public string text;
+        [XmlAttribute]
+        public string startlayer;
+
+        [XmlAttribute]
+        public bool beep;
+        [XmlIgnore]
+        public bool beepSpecified;
+        [XmlAttribute]
+        public UInt16 beepfreq;
+        [XmlAttribute]
+        public UInt16 beepduration;
 
         [XmlAttribute]
         public UInt16 font;
@@ -237,7 +243,7 @@ namespace TouchKeyData
         public TextField[] textfield;
     }
 
-    public class TextField
+    public class TextField : Area
     {
         [XmlAttribute]
         public string textstring;
@@ -256,22 +262,5 @@ namespace TouchKeyData
         public bool setunderline;
         [XmlIgnore]
         public bool setunderlineSpecified;
-
-        [XmlAttribute]
-        public UInt16 xpixel;
-        [XmlIgnore]
-        public bool xpixelSpecified;
-        [XmlAttribute]
-        public UInt16 ypixel;
-        [XmlIgnore]
-        public bool ypixelSpecified;
-        [XmlAttribute]
-        public UInt16 wpixel;
-        [XmlIgnore]
-        public bool wpixelSpecified;
-        [XmlAttribute]
-        public UInt16 hpixel;
-        [XmlIgnore]
-        public bool hpixelSpecified;
     }
 }
