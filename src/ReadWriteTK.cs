@@ -118,9 +118,8 @@ namespace TouchKeyData
 
         /// <summary>
         /// Reads touchkey.xml into tk and rebuilds the per-device arrays. The file is opened shared
-        /// for reading and byte-range locked while it is read; it is opened with write access
-        /// because Mono takes the lock as a write lock, which a read-only handle cannot hold.
-        /// Returns false when the root element
+        /// for reading and byte-range locked while it is read (with write access: Mono's lock is a
+        /// write lock, which a read-only handle cannot hold). Returns false when the root element
         /// does not fit TouchKey, when building the arrays fails, or on any exception, with the
         /// message left in errorString.
         /// </summary>
