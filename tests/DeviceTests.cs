@@ -81,7 +81,7 @@ namespace TouchKeyData.Tests
 
                 Assert.True(tk.FindTKBySerialnumber());
                 Assert.Contains("No valid serialnumber A1", folder.ErrorLog);
-                Assert.DoesNotContain("serial=A1", folder.DriverLog);
+                Assert.DoesNotContain("OpenLCD serial=A1", folder.DriverLog);
                 Assert.Equal(0, tk.par[0].LCDHandle);
             }
         }

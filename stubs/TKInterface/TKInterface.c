@@ -275,7 +275,11 @@ int FindTouchkeyDevices(uint16_t touchkeyVID, uint16_t touchkeyPID, uint16_t obv
 int FindTouchkeyDeviceBySerialnumber(const wchar16 *serialNum)
 {
     char serial[256];
-    return connected(utf8(serialNum, serial, sizeof serial));
+    int found = connected(utf8(serialNum, serial, sizeof serial));
+    pthread_mutex_lock(&lock);
+    say("FindTouchkeyDeviceBySerialnumber %s connected=%d", serial, found);
+    pthread_mutex_unlock(&lock);
+    return found;
 }
 
 int OpenLCD(LCD_DATA *lcd)
