@@ -176,10 +176,10 @@ namespace TouchKeyData
     }
 
     /// <summary>
-    /// A graphic file (Graphic.xsd): the pictures shown in a layer.
+    /// What a graphic and a text file say of themselves: their name, the layer they are shown in,
+    /// whether the display is erased first and the key that starts them.
     /// </summary>
-    [XmlRoot("graphic")]
-    public class graphic
+    public class LayerContent
     {
         [XmlAttribute]
         public string name;
@@ -194,7 +194,14 @@ namespace TouchKeyData
         public UInt16 keytostart;
         [XmlIgnore]
         public bool keytostartSpecified;
+    }
 
+    /// <summary>
+    /// A graphic file (Graphic.xsd): the pictures shown in a layer.
+    /// </summary>
+    [XmlRoot("graphic")]
+    public class graphic : LayerContent
+    {
         [XmlElement]
         public GraphicField[] graphicfield;
     }
@@ -223,22 +230,8 @@ namespace TouchKeyData
     /// A text file (Text.xsd): the text fields shown in a layer.
     /// </summary>
     [XmlRoot("text")]
-    public class text
+    public class text : LayerContent
     {
-        [XmlAttribute]
-        public string name;
-        [XmlAttribute]
-        public string showinlayer;
-
-        [XmlAttribute]
-        public bool erasedisplay;
-        [XmlIgnore]
-        public bool erasedisplaySpecified;
-        [XmlAttribute]
-        public UInt16 keytostart;
-        [XmlIgnore]
-        public bool keytostartSpecified;
-
         [XmlElement]
         public TextField[] textfield;
     }
