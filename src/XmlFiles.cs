@@ -82,9 +82,9 @@ namespace TouchKeyData
     }
 
     /// <summary>
-    /// Where a button or text field stands on the display, in pixels.
+    /// Where a button, text field or graphic field starts on the display, in pixels.
     /// </summary>
-    public class Area
+    public class Position
     {
         [XmlAttribute]
         public UInt16 xpixel;
@@ -94,6 +94,13 @@ namespace TouchKeyData
         public UInt16 ypixel;
         [XmlIgnore]
         public bool ypixelSpecified;
+    }
+
+    /// <summary>
+    /// Where a button or text field stands on the display and how large it is, in pixels.
+    /// </summary>
+    public class Area : Position
+    {
         [XmlAttribute]
         public UInt16 wpixel;
         [XmlIgnore]
@@ -206,20 +213,12 @@ namespace TouchKeyData
         public GraphicField[] graphicfield;
     }
 
-    public class GraphicField
+    public class GraphicField : Position
     {
         [XmlAttribute]
         public UInt16 index;
         [XmlIgnore]
         public bool indexSpecified;
-        [XmlAttribute]
-        public UInt16 xpixel;
-        [XmlIgnore]
-        public bool xpixelSpecified;
-        [XmlAttribute]
-        public UInt16 ypixel;
-        [XmlIgnore]
-        public bool ypixelSpecified;
         [XmlAttribute]
         public bool animated;
         [XmlIgnore]

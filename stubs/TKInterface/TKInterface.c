@@ -209,6 +209,17 @@ static int is_open(int handle, int keyboard)
     return handle > 0 && handle < MAX_HANDLES && handles[handle].open && handles[handle].keyboard == keyboard;
 }
 
+/* Takes the lock and writes the call's line; true when handle is an open display. The caller
+   writes what it received while ok, then unlocks. */
+static int begin(int handle, const char *call)
+{
+    int ok;
+    pthread_mutex_lock(&lock);
+    ok = is_open(handle, 0);
+    say("%s handle=%d%s", call, handle, ok ? "" : " not open");
+    return ok;
+}
+
 static void say_layer(const LAYER_DATA_TRANS *layer)
 {
     char name[256], start[256];
@@ -310,9 +321,7 @@ int OpenKeyboardBySerialnumber(KEYBOARD_DATA *keyboard)
 int SetAllLCDLayer(int handle, const LAYER_DATA_TRANS *layers)
 {
     int ok, i;
-    pthread_mutex_lock(&lock);
-    ok = is_open(handle, 0);
-    say("SetAllLCDLayer handle=%d%s", handle, ok ? "" : " not open");
+    ok = begin(handle, "SetAllLCDLayer");
     for (i = 0; ok && i < handles[handle].layers; i++)
         say_layer(&layers[i]);
     pthread_mutex_unlock(&lock);
@@ -323,9 +332,7 @@ int SetLCDLayer(int handle, LAYER_DATA_TRANS layer, int show)
 {
     char name[256];
     int ok;
-    pthread_mutex_lock(&lock);
-    ok = is_open(handle, 0);
-    say("SetLCDLayer handle=%d%s", handle, ok ? "" : " not open");
+    ok = begin(handle, "SetLCDLayer");
     if (ok) {
         say_layer(&layer);
         if (show)
@@ -338,9 +345,7 @@ int SetLCDLayer(int handle, LAYER_DATA_TRANS layer, int show)
 int SetAllGraphics(int handle, const GRAPHIC_TRANS *graphics)
 {
     int ok, i;
-    pthread_mutex_lock(&lock);
-    ok = is_open(handle, 0);
-    say("SetAllGraphics handle=%d%s", handle, ok ? "" : " not open");
+    ok = begin(handle, "SetAllGraphics");
     for (i = 0; ok && i < handles[handle].graphics; i++)
         say_graphic(&graphics[i]);
     pthread_mutex_unlock(&lock);
@@ -350,9 +355,7 @@ int SetAllGraphics(int handle, const GRAPHIC_TRANS *graphics)
 int SetGraphic(int handle, GRAPHIC_TRANS graphic)
 {
     int ok;
-    pthread_mutex_lock(&lock);
-    ok = is_open(handle, 0);
-    say("SetGraphic handle=%d%s", handle, ok ? "" : " not open");
+    ok = begin(handle, "SetGraphic");
     if (ok)
         say_graphic(&graphic);
     pthread_mutex_unlock(&lock);
@@ -362,9 +365,7 @@ int SetGraphic(int handle, GRAPHIC_TRANS graphic)
 int SetAllTextFields(int handle, const TEXT_TRANS *texts)
 {
     int ok, i;
-    pthread_mutex_lock(&lock);
-    ok = is_open(handle, 0);
-    say("SetAllTextFields handle=%d%s", handle, ok ? "" : " not open");
+    ok = begin(handle, "SetAllTextFields");
     for (i = 0; ok && i < handles[handle].texts; i++)
         say_text(&texts[i]);
     pthread_mutex_unlock(&lock);
@@ -374,9 +375,7 @@ int SetAllTextFields(int handle, const TEXT_TRANS *texts)
 int SetTextField(int handle, TEXT_TRANS text)
 {
     int ok;
-    pthread_mutex_lock(&lock);
-    ok = is_open(handle, 0);
-    say("SetTextField handle=%d%s", handle, ok ? "" : " not open");
+    ok = begin(handle, "SetTextField");
     if (ok)
         say_text(&text);
     pthread_mutex_unlock(&lock);
