@@ -1523,14 +1523,13 @@ namespace TouchKeyData
                     System.IO.FileInfo f = new FileInfo(e.FullPath);
 
                     double iii = f.LastWriteTime.Subtract(DateTime.Now).TotalMilliseconds;
-                    // Spins until the last write time is more than 20 ms in the past and the file
-                    // is no longer empty. It gives up after 1000 tries. Sleep(0) only yields the
-                    // time slice, so this is a short busy wait rather than a timed delay.
+                    // Waits until the last write time is more than 20 ms in the past and the file
+                    // is no longer empty. Each try sleeps 1 ms, and it gives up after 1000 tries.
                     while (!(iii < -20 && f.Length != 0) && counter++ < 1000)
                     {
                         f.Refresh();
                         iii = f.LastWriteTime.Subtract(DateTime.Now).TotalMilliseconds;
-                        Thread.Sleep(0);
+                        Thread.Sleep(1);
                     }
                     
                     // Lock Queue-write

@@ -18,6 +18,22 @@ namespace TouchKeyData.Tests
         }
 
         [Fact]
+        public void LayerEmptiedFirstAndWrittenLaterReachesTheDevice()
+        {
+            using (Folder folder = new Folder())
+            {
+                folder.Open(watch: true);
+                string file = System.IO.Path.Combine(folder.Path, "xml", "second.xml");
+                System.IO.File.WriteAllText(file, "");
+                System.Threading.Thread.Sleep(10);
+                folder.Write("second", Folder.Layer("second", 1, "Later"));
+
+                Assert.True(folder.DriverReceives("button name=\"Later\""), folder.DriverLog);
+                Assert.DoesNotContain("Root element is missing", folder.ErrorLog);
+            }
+        }
+
+        [Fact]
         public void ChangedLayerThatBreaksSchemaIsLoggedAndNotSent()
         {
             using (Folder folder = new Folder())
