@@ -2299,6 +2299,7 @@ namespace TouchKeyData
             {
                 // A failed write logs its own exception message after 5 ms, for at most three
                 // nested attempts. The counter then resets to 0.
+                mut.ReleaseMutex();
                 if (errorCounter < 3)
                 {
                     errorCounter++;

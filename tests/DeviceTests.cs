@@ -31,8 +31,7 @@ namespace TouchKeyData.Tests
                 Assert.True(tk.LoadFromXmlGlobal("xml\\touchkey.xml"), tk.errorString);
                 Assert.True(tk.CreateStartLayout("startlayout.xml"));
                 tk.par[0].activeLayerIndex = 1;
-                tk.CreateXMLThread();
-                tk.tTempFile.IsBackground = true;
+                folder.Watch(tk);
                 Assert.True(tk.FindTKBySerialnumber(), folder.ErrorLog);
 
                 string log = folder.DriverLog;
@@ -59,8 +58,7 @@ namespace TouchKeyData.Tests
                 folder.Write("second", "<layer index=\"1\" name=\"second\" />");
                 ReadWriteTK tk = new ReadWriteTK();
                 Assert.True(tk.LoadFromXmlGlobal("xml\\touchkey.xml"));
-                tk.CreateXMLThread();
-                tk.tTempFile.IsBackground = true;
+                folder.Watch(tk);
 
                 Assert.False(tk.FindTKBySerialnumber());
                 Assert.Matches(@"second\.xml: .*button", folder.ErrorLog);
@@ -76,8 +74,7 @@ namespace TouchKeyData.Tests
                 ReadWriteTK tk = new ReadWriteTK();
                 Assert.True(tk.LoadFromXmlGlobal("xml\\touchkey.xml"));
                 Assert.True(tk.CreateStartLayout("startlayout.xml"));
-                tk.CreateXMLThread();
-                tk.tTempFile.IsBackground = true;
+                folder.Watch(tk);
 
                 Assert.True(tk.FindTKBySerialnumber());
                 Assert.Contains("No valid serialnumber A1", folder.ErrorLog);
@@ -200,6 +197,26 @@ namespace TouchKeyData.Tests
                 tk.ErrorLog("second message");
                 DateTime now = DateTime.Now;
                 Assert.Matches(@"^\r?\n" + now.Day + "\\." + now.Month + "\\." + now.Year + @"  \d+:\d+:\d+\r?\nfirst message\r?\n\r?\n.*\r?\nsecond message\r?\n$", folder.ErrorLog);
+            }
+        }
+
+        [Fact]
+        public void ErrorLogWritesFromAnotherThreadAfterAFailedWrite()
+        {
+            using (Folder folder = new Folder())
+            {
+                ReadWriteTK tk = new ReadWriteTK();
+                tk.ErrorLog("first message");
+                using (new System.IO.FileStream("ErrorLog.txt", System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite))
+                {
+                    tk.ErrorLog("while read");
+                }
+
+                System.Threading.Thread other = new System.Threading.Thread(() => tk.ErrorLog("after read"));
+                other.IsBackground = true;
+                other.Start();
+                Assert.True(other.Join(3000));
+                Assert.Contains("after read", folder.ErrorLog);
             }
         }
     }

@@ -22,6 +22,7 @@ namespace TouchKeyData.Tests
 
         public readonly string Path;
         readonly string previous = Directory.GetCurrentDirectory();
+        ReadWriteTK watching;
 
         public Folder(string devices = "A1,B2")
         {
@@ -71,11 +72,18 @@ namespace TouchKeyData.Tests
             Assert.True(tk.CreateStartLayout("startlayout.xml"));
             if (watch)
             {
-                tk.CreateXMLThread();
-                tk.tTempFile.IsBackground = true;
+                Watch(tk);
             }
             Assert.True(tk.FindTKBySerialnumber(), ErrorLog);
             return tk;
+        }
+
+        /// <summary>Starts tk's watcher and its worker thread, which Dispose ends with the test.</summary>
+        public void Watch(ReadWriteTK tk)
+        {
+            tk.CreateXMLThread();
+            tk.tTempFile.IsBackground = true;
+            watching = tk;
         }
 
         /// <summary>Waits up to ten seconds for the driver's log to hold text.</summary>
@@ -96,6 +104,12 @@ namespace TouchKeyData.Tests
 
         public void Dispose()
         {
+            // A worker thread left running could keep the static mutTmpFile from every later test.
+            if (watching != null)
+            {
+                watching.tTempFile.Abort();
+                watching.tTempFile.Join();
+            }
             Directory.SetCurrentDirectory(previous);
             try { Directory.Delete(Path, true); } catch (IOException) { }
         }
