@@ -360,6 +360,11 @@ namespace TouchKeyData
                 if (tk.Items.GetLength(0) < 1)
                     return false;
 
+                // A reload closes the displays and keyboards opened from the previous
+                // configuration before their handles are dropped.
+                Close_All_LCD();
+                Close_All_KB();
+
                 par = new LCD_DATA[tk.Items.GetLength(0)];
                 // ispar tells the close methods that par has been allocated.
                 ispar = true;
@@ -980,7 +985,7 @@ namespace TouchKeyData
             #endregion
 
             // The watcher is paused while starting up. SetStartLayout rewrites startlayout.xml,
-            // and that write would otherwise be queued as a change.
+            // and that write would otherwise be queued as a change. Every return turns it back on.
             watcher.EnableRaisingEvents = false;
 
 
@@ -990,12 +995,14 @@ namespace TouchKeyData
                 if (par[i].SerialNumber is null)
                 {
                     ErrorLog("No valid serialnumber of device");
+                    watcher.EnableRaisingEvents = true;
                     return false;
                 }
                 // An empty serial number is accepted only when exactly one device is configured.
                 if (par[i].SerialNumber.Length < 1 && par.GetLength(0) > 1)
                 {
                     ErrorLog("Empty serialnumber of device");
+                    watcher.EnableRaisingEvents = true;
                     return false;
                 }
 
@@ -1045,6 +1052,7 @@ namespace TouchKeyData
                                     strError = tk.Items[i].Layers[j].Value + ".xml: ";
                                     strError += tkval.errorString;
                                     ErrorLog(strError);
+                                    watcher.EnableRaisingEvents = true;
                                     return false;
                                 }
                                 if (false == LoadFromXmlLayer(pathXml + tk.Items[i].Layers[j].Value + ".xml", i, j))
@@ -1052,6 +1060,7 @@ namespace TouchKeyData
                                     strError = tk.Items[i].Layers[j].Value + ".xml: ";
                                     strError += errorString;
                                     ErrorLog(strError);
+                                    watcher.EnableRaisingEvents = true;
                                     return false;
                                 }
                             }
@@ -1076,6 +1085,7 @@ namespace TouchKeyData
                                     strError = tk.Items[i].graphics[j].Value + ".xml: ";
                                     strError += tkval.errorString;
                                     ErrorLog(strError);
+                                    watcher.EnableRaisingEvents = true;
                                     return false;
                                 }
                                 if (false == LoadFromXmlGraphic(pathXml + tk.Items[i].graphics[j].Value + ".xml", i, j))
@@ -1083,6 +1093,7 @@ namespace TouchKeyData
                                     strError = tk.Items[i].graphics[j].Value + ".xml: ";
                                     strError += errorString;
                                     ErrorLog(strError);
+                                    watcher.EnableRaisingEvents = true;
                                     return false;
                                 }
                             }
@@ -1107,6 +1118,7 @@ namespace TouchKeyData
                                     strError = tk.Items[i].text[j].Value + ".xml: ";
                                     strError += tkval.errorString;
                                     ErrorLog(strError);
+                                    watcher.EnableRaisingEvents = true;
                                     return false;
                                 }
                                 if (false == LoadFromXmlText(pathXml + tk.Items[i].text[j].Value + ".xml", i, j))
@@ -1114,6 +1126,7 @@ namespace TouchKeyData
                                     strError = tk.Items[i].text[j].Value + ".xml: ";
                                     strError += errorString;
                                     ErrorLog(strError);
+                                    watcher.EnableRaisingEvents = true;
                                     return false;
                                 }
                             }
@@ -1332,8 +1345,8 @@ namespace TouchKeyData
                         SetStartLayout(par[i].SerialNumber, par[i].activeLayerIndex);
 
                         // After a restart the first layer is always shown, regardless of the
-                        // active layout. A device with no layers makes this index throw.
-                        if (false == SetLCDLayer(par[i].LCDHandle, tr[i][0], true))
+                        // active layout. A device with no layers shows none.
+                        if (0 < tr[i].Length && false == SetLCDLayer(par[i].LCDHandle, tr[i][0], true))
                         {
                             str = "Error set Layer: " + par[i].SerialNumber;
                             ErrorLog(str);
@@ -1612,10 +1625,14 @@ namespace TouchKeyData
                         }
 
                         // A change to touchkey.xml reloads the whole device list and then restarts
-                        // the devices. Each step is tried a second time after 20 ms. A second
-                        // validation failure is logged, but the load below is still attempted.
+                        // the devices and reopens the keyboards that were open. Each step but the
+                        // last is tried a second time after 20 ms. A second validation failure is
+                        // logged, but the load below is still attempted.
                         if (nameXML == "touchkey.xml")
                         {
+                            // LoadFromXmlGlobal closes the open keyboards; they are opened again after the
+                            // restart.
+                            bool keyboardsOpen = !(kbPar is null) && Array.Exists(kbPar, kb => kb.KeyboardHandle != 0);
                             if (false == tkval.Validate(pathTmpXml, nameTmpFile, pathXml + "TouchKey.xsd", ValidationType.Schema))
                             {
                                 System.Threading.Thread.Sleep(20);
@@ -1645,6 +1662,10 @@ namespace TouchKeyData
                                     strError += errorString;
                                     ErrorLog(strError);
                                 }
+                            }
+                            if (keyboardsOpen)
+                            {
+                                FindKeyboardBySerialnumber(true);
                             }
 
                         }
@@ -1860,6 +1881,9 @@ namespace TouchKeyData
                 ErrorLog(e.Name);
                 if (nameXML == "touchkey.xml")
                 {
+                    // LoadFromXmlGlobal closes the open keyboards; they are opened again after the
+                    // restart.
+                    bool keyboardsOpen = !(kbPar is null) && Array.Exists(kbPar, kb => kb.KeyboardHandle != 0);
                     if (false == tkval.Validate(pathTmpXml, nameTmpFile, pathXml + "TouchKey.xsd", ValidationType.Schema))
                     {
                         System.Threading.Thread.Sleep(20);
@@ -1889,6 +1913,10 @@ namespace TouchKeyData
                             strError += errorString;
                             ErrorLog(strError);
                         }
+                    }
+                    if (keyboardsOpen)
+                    {
+                        FindKeyboardBySerialnumber(true);
                     }
 
                 }
@@ -2043,12 +2071,13 @@ namespace TouchKeyData
         public bool CreateStartLayout(string name)
         {
 
+            System.IO.FileStream stream = null;
             try
             {
                 String curDir = System.IO.Directory.GetCurrentDirectory();
                 string fileStr = curDir + "\\xml\\" + name;
 
-                System.IO.FileStream stream = new System.IO.FileStream(fileStr, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite);
+                stream = new System.IO.FileStream(fileStr, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite);
                 System.Xml.XmlTextWriter r = new System.Xml.XmlTextWriter(stream, Encoding.UTF8);
                 r.Formatting = System.Xml.Formatting.Indented;
                 r.WriteStartDocument();
@@ -2077,6 +2106,13 @@ namespace TouchKeyData
             {
                 
                 string s = e.Message;
+            }
+            finally
+            {
+                if (!(stream is null))
+                {
+                    stream.Close();
+                }
             }
             return false;
         }
@@ -2142,6 +2178,7 @@ namespace TouchKeyData
             string fileStr = curDir + "\\xml\\startlayout.xml";
 
             string activeLayout = "";
+            System.IO.FileStream stream = null;
 
             try
             {
@@ -2158,7 +2195,6 @@ namespace TouchKeyData
                 System.Xml.XmlNode z1;
                 XmlDocument xml = new XmlDocument();
                 XmlTextReader xr2 = null;
-                System.IO.FileStream stream = null;
                     
                 stream = new System.IO.FileStream(fileStr, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
                 xr2 = new XmlTextReader(stream);
@@ -2211,6 +2247,14 @@ namespace TouchKeyData
             catch (Exception e)
             {
                 string s = e.Message;
+                ErrorLog("startlayout.xml: " + s);
+            }
+            finally
+            {
+                if (!(stream is null))
+                {
+                    stream.Close();
+                }
             }
           
         }

@@ -63,6 +63,10 @@ namespace TouchKeyData.Tests
                 Assert.False(tk.FindTKBySerialnumber());
                 Assert.Matches(@"second\.xml: .*button", folder.ErrorLog);
                 Assert.DoesNotContain("SetAllLCDLayer", folder.DriverLog);
+
+                // The watcher is on again after the failed start, so the mended file is sent.
+                folder.Write("second", Folder.Layer("second", 1, "Mended"));
+                Assert.True(folder.DriverReceives("button name=\"Mended\""), folder.DriverLog);
             }
         }
 

@@ -80,10 +80,16 @@ namespace TouchKeyData.Tests
         {
             using (Folder folder = new Folder())
             {
-                folder.Open(watch: true);
+                ReadWriteTK tk = folder.Open(watch: true);
+                Assert.True(tk.FindKeyboardBySerialnumber(false));
+                int display = tk.par[0].LCDHandle, keyboard = tk.kbPar[0].KeyboardHandle;
                 folder.Write("touchkey", Folder.TouchKeyXml.Replace("Backlight=\"80\"", "Backlight=\"55\""));
 
                 Assert.True(folder.DriverReceives("backlight=55"), folder.DriverLog);
+                // The devices opened from the old configuration are closed, and the keyboards open again.
+                Assert.Contains("CloseLCD handle=" + display + "\n", folder.DriverLog);
+                Assert.Contains("CloseKB handle=" + keyboard + "\n", folder.DriverLog);
+                Assert.True(Folder.WaitFor(() => folder.DriverLog.IndexOf("OpenKeyboard serial=A1", folder.DriverLog.IndexOf("backlight=55")) > 0), folder.DriverLog);
                 Assert.True(Folder.WaitFor(() => System.IO.Directory.GetFiles(System.IO.Path.Combine(folder.Path, "tmpxml")).Length == 0));
             }
         }
