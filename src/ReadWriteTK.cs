@@ -6,8 +6,6 @@ using System.Xml;
 using System.Xml.Serialization;
 using System.Threading;
 using System.Collections;
-using System.Security.Cryptography;
-using System.Windows.Forms;
 
 
 namespace TouchKeyData
