@@ -500,7 +500,7 @@ namespace TouchKeyData
                 Int32 num = Marshal.SizeOf(typeof(BUTTON_DATA_TRANS));
 
                 // IntPtr for each Button
-                IntPtr pArr = Marshal.AllocCoTaskMem((Int32)(num * layer.buttons.Length));
+                IntPtr pArr = Marshal.AllocCoTaskMem(num * layer.buttons.Length);
 
 
 
@@ -525,7 +525,7 @@ namespace TouchKeyData
                     }
                     else
                     {
-                        ushort tmpU = (trButton[ii].Font = layerData[DeviceIndex][LayoutIndex].buttonData[ii].Font = 0);
+                        trButton[ii].Font = layerData[DeviceIndex][LayoutIndex].buttonData[ii].Font = 0;
                     }
                     if (layer.buttons[ii].hpixelSpecified)
                     {
@@ -533,7 +533,7 @@ namespace TouchKeyData
                     }
                     else
                     {
-                        ushort tmpU = (trButton[ii].hPixel = layerData[DeviceIndex][LayoutIndex].buttonData[ii].hPixel = 0);
+                        trButton[ii].hPixel = layerData[DeviceIndex][LayoutIndex].buttonData[ii].hPixel = 0;
                     }
                     if (layer.buttons[ii].framemodeSpecified)
                     {
@@ -542,7 +542,7 @@ namespace TouchKeyData
                     else
                     {
 
-                        byte tmpB = (trButton[ii].RectangleMode = layerData[DeviceIndex][LayoutIndex].buttonData[ii].RectangleMode = 0);
+                        trButton[ii].RectangleMode = layerData[DeviceIndex][LayoutIndex].buttonData[ii].RectangleMode = 0;
                     }
                     if (layer.buttons[ii].inverseSpecified)
                     {
@@ -574,7 +574,7 @@ namespace TouchKeyData
                     }
                     else
                     {
-                        byte tmpB = (trButton[ii].TextMode = layerData[DeviceIndex][LayoutIndex].buttonData[ii].TextMode = 0);
+                        trButton[ii].TextMode = layerData[DeviceIndex][LayoutIndex].buttonData[ii].TextMode = 0;
                     }
 
                     if (layer.buttons[ii].touchindexSpecified)
@@ -583,7 +583,7 @@ namespace TouchKeyData
                     }
                     else
                     {
-                        byte tmpB = (trButton[ii].TouchIndex = layerData[DeviceIndex][LayoutIndex].buttonData[ii].TouchIndex = 0);
+                        trButton[ii].TouchIndex = layerData[DeviceIndex][LayoutIndex].buttonData[ii].TouchIndex = 0;
                     }
                     if (layer.buttons[ii].wpixelSpecified)
                     {
@@ -591,7 +591,7 @@ namespace TouchKeyData
                     }
                     else
                     {
-                        ushort tmpU = (trButton[ii].wPixel = layerData[DeviceIndex][LayoutIndex].buttonData[ii].wPixel = 0);
+                        trButton[ii].wPixel = layerData[DeviceIndex][LayoutIndex].buttonData[ii].wPixel = 0;
                     }
                     if (layer.buttons[ii].xpixelSpecified)
                     {
@@ -599,7 +599,7 @@ namespace TouchKeyData
                     }
                     else
                     {
-                        ushort tmpU = (trButton[ii].xPixel = layerData[DeviceIndex][LayoutIndex].buttonData[ii].xPixel = 0);
+                        trButton[ii].xPixel = layerData[DeviceIndex][LayoutIndex].buttonData[ii].xPixel = 0;
                     }
                     if (layer.buttons[ii].ypixelSpecified)
                     {
@@ -607,7 +607,7 @@ namespace TouchKeyData
                     }
                     else
                     {
-                        ushort tmpU = (trButton[ii].yPixel = layerData[DeviceIndex][LayoutIndex].buttonData[ii].yPixel = 0);
+                        trButton[ii].yPixel = layerData[DeviceIndex][LayoutIndex].buttonData[ii].yPixel = 0;
                     }
                     if (layer.buttons[ii].startlayer.Length > 0)
                     {
@@ -728,7 +728,7 @@ namespace TouchKeyData
                 else
                 {
                     // keytostart falls back to 255 when the attribute is absent.
-                    ushort tmpU = (trGraphic[DeviceIndex][GraphicIndex].keytostart = par_graphic[DeviceIndex][GraphicIndex].keytostart = 255);
+                    trGraphic[DeviceIndex][GraphicIndex].keytostart = par_graphic[DeviceIndex][GraphicIndex].keytostart = 255;
                 }
 
 
@@ -848,7 +848,7 @@ namespace TouchKeyData
                 }
                 else
                 {
-                    ushort tmpU = (trtext[DeviceIndex][TextIndex].keytostart = par_text[DeviceIndex][TextIndex].keytostart = 255);
+                    trtext[DeviceIndex][TextIndex].keytostart = par_text[DeviceIndex][TextIndex].keytostart = 255;
                 }
 
 
@@ -886,7 +886,7 @@ namespace TouchKeyData
                     {
                         // Font falls back to 255 when the attribute is absent, unlike button
                         // fonts, which fall back to 0.
-                        byte tmpB = (par_text[DeviceIndex][TextIndex].text_data[ii].font = (byte)255);
+                        par_text[DeviceIndex][TextIndex].text_data[ii].font = 255;
                     }
 
                     if (txt.textfield[ii].inverseSpecified)
@@ -2086,10 +2086,8 @@ namespace TouchKeyData
                 for (int i = 0; i < par.GetLength(0); i++)
                 {
                     r.WriteStartElement("device");
-                    string str = par[i].SerialNumber;
-                    r.WriteAttributeString("serialnumber", str);
-                    str = tk.Items[i].Layers[0].Value;
-                    r.WriteElementString("layout", str);
+                    r.WriteAttributeString("serialnumber", par[i].SerialNumber);
+                    r.WriteElementString("layout", tk.Items[i].Layers[0].Value);
                     r.WriteEndElement();
                 }
                 r.WriteEndElement();
@@ -2100,10 +2098,8 @@ namespace TouchKeyData
 
                 return true;
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                
-                string s = e.Message;
             }
             finally
             {
@@ -2150,9 +2146,8 @@ namespace TouchKeyData
                 stream.Close();
                 
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                string s = e.Message;
             }
             finally
             {
@@ -2244,8 +2239,7 @@ namespace TouchKeyData
             }
             catch (Exception e)
             {
-                string s = e.Message;
-                ErrorLog("startlayout.xml: " + s);
+                ErrorLog("startlayout.xml: " + e.Message);
             }
             finally
             {
