@@ -124,38 +124,38 @@ namespace TouchKeyData
         public bool LoadFromXmlGlobal(string filename)
         {
             System.IO.FileStream stream = null;
-            XmlTextReader xr2 = null;
-            bool isSate;
+            XmlTextReader reader = null;
+            bool isLoaded;
             try
             {
                 stream = new System.IO.FileStream(filename, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read);
                   
                 stream.Lock(0, stream.Length);
                 
-                xr2 = new XmlTextReader(stream);
+                reader = new XmlTextReader(stream);
 
                 XmlSerializer xmlSer = new XmlSerializer(typeof(TouchKey));
 
                 // CanDeserialize only checks that the root element fits the type. A file with
                 // another root yields false without an exception, and errorString is left
                 // unchanged.
-                if (xmlSer.CanDeserialize(xr2))
+                if (xmlSer.CanDeserialize(reader))
                 {
-                    tk = (TouchKey)xmlSer.Deserialize(xr2);
+                    tk = (TouchKey)xmlSer.Deserialize(reader);
                     if (false == SaveToStructGlobal())
                     {
 
-                        isSate = false;
+                        isLoaded = false;
                     }
                     else
                     {
-                        isSate = true;
+                        isLoaded = true;
                     }
                 }
                 else
                 {
                     
-                    isSate = false;
+                    isLoaded = false;
                 }
 
                 stream.Unlock(0, stream.Length);
@@ -164,16 +164,16 @@ namespace TouchKeyData
             catch (Exception e)
             {
                 errorString = e.Message;
-                isSate = false;
+                isLoaded = false;
             }
             finally
             {
-                if (!(xr2 is null))
+                if (!(reader is null))
                 {
-                    xr2.Close();
+                    reader.Close();
                 }
             }
-            return isSate;
+            return isLoaded;
         }
         
         /// <summary>
@@ -183,34 +183,34 @@ namespace TouchKeyData
         public bool LoadFromXmlLayer(string filename, int DeviceIndex, int LayoutIndex)
         {
             XmlSerializer xmlSer = null;
-            XmlTextReader xr2 = null;
-            bool isSate;
+            XmlTextReader reader = null;
+            bool isLoaded;
             try
             {
                 System.IO.FileStream stream = new System.IO.FileStream(filename, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read);
                
                 stream.Lock(0, stream.Length);
                 
-                xr2 = new XmlTextReader(stream);
+                reader = new XmlTextReader(stream);
 
                 xmlSer = new XmlSerializer(typeof(Layer));
 
-                if (xmlSer.CanDeserialize(xr2))
+                if (xmlSer.CanDeserialize(reader))
                 {
-                    layer = (Layer)xmlSer.Deserialize(xr2);
+                    layer = (Layer)xmlSer.Deserialize(reader);
                     if (false == SaveToStructLayer(DeviceIndex, LayoutIndex))
                     {
 
-                        isSate = false;
+                        isLoaded = false;
                     }
                     else
                     {
-                        isSate = true;
+                        isLoaded = true;
                     }
                 }
                 else
                 {
-                    isSate = false;
+                    isLoaded = false;
                 }
 
                 stream.Unlock(0, stream.Length);
@@ -219,16 +219,16 @@ namespace TouchKeyData
             catch (Exception e)
             {
                 errorString = e.Message;
-                isSate = false;
+                isLoaded = false;
             }
             finally
             {
-                if (!(xr2 is null))
+                if (!(reader is null))
                 {
-                    xr2.Close();
+                    reader.Close();
                 }
             }
-            return isSate;
+            return isLoaded;
         }
 
         /// <summary>
@@ -237,34 +237,34 @@ namespace TouchKeyData
         public bool LoadFromXmlGraphic(string filename, int DeviceIndex, int GraphicIndex)
         {
             XmlSerializer xmlSer = null;
-            XmlTextReader xr2 = null;
-            bool isSate;
+            XmlTextReader reader = null;
+            bool isLoaded;
             try
             {
                 System.IO.FileStream stream = new System.IO.FileStream(filename, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read);
 
                 stream.Lock(0, stream.Length);
 
-                xr2 = new XmlTextReader(stream);
+                reader = new XmlTextReader(stream);
                 
                 xmlSer = new XmlSerializer(typeof(graphic));
 
-                if (xmlSer.CanDeserialize(xr2))
+                if (xmlSer.CanDeserialize(reader))
                 {
-                    graph = (graphic)xmlSer.Deserialize(xr2);
+                    graph = (graphic)xmlSer.Deserialize(reader);
                     if (false == SaveToStructGraphic(DeviceIndex, GraphicIndex))
                     {
 
-                        isSate = false;
+                        isLoaded = false;
                     }
                     else
                     {
-                        isSate = true;
+                        isLoaded = true;
                     }
                 }
                 else
                 {
-                    isSate = false;
+                    isLoaded = false;
                 }
 
                 stream.Unlock(0, stream.Length);
@@ -273,16 +273,16 @@ namespace TouchKeyData
             catch (Exception e)
             {
                 errorString = e.Message;
-                isSate = false;
+                isLoaded = false;
             }
             finally
             {
-                if (!(xr2 is null))
+                if (!(reader is null))
                 {
-                    xr2.Close();
+                    reader.Close();
                 }
             }
-            return isSate;
+            return isLoaded;
         }
 
         /// <summary>
@@ -291,34 +291,34 @@ namespace TouchKeyData
         public bool LoadFromXmlText(string filename, int DeviceIndex, int TextIndex)
         {
             XmlSerializer xmlSer = null;
-            XmlTextReader xr2 = null;
-            bool isSate;
+            XmlTextReader reader = null;
+            bool isLoaded;
             try
             {
                 System.IO.FileStream stream = new System.IO.FileStream(filename, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read);
                               
                 stream.Lock(0, stream.Length);
-                xr2 = new XmlTextReader(stream);
+                reader = new XmlTextReader(stream);
                 
                 xmlSer = new XmlSerializer(typeof(text));
 
-                if (xmlSer.CanDeserialize(xr2))
+                if (xmlSer.CanDeserialize(reader))
                 {
-                    txt = (text)xmlSer.Deserialize(xr2);
+                    txt = (text)xmlSer.Deserialize(reader);
                     if (false == SaveToStructText(DeviceIndex, TextIndex))
                     {
 
-                        isSate = false;
+                        isLoaded = false;
                     }
                     else
                     {
-                        isSate = true;
+                        isLoaded = true;
                     }
                 }
                 else
                 {
                     
-                    isSate = false;
+                    isLoaded = false;
                 }
 
                 stream.Unlock(0, stream.Length);
@@ -328,16 +328,16 @@ namespace TouchKeyData
             {
                 errorString = "LoadFromXmlText ";
                 errorString += e.Message;
-                isSate = false;
+                isLoaded = false;
             }
             finally
             {
-                if (!(xr2 is null))
+                if (!(reader is null))
                 {
-                    xr2.Close();
+                    reader.Close();
                 }
             }
-            return isSate;
+            return isLoaded;
         }
 
         #endregion
@@ -1533,13 +1533,13 @@ namespace TouchKeyData
                 {
                     System.IO.FileInfo f = new FileInfo(e.FullPath);
 
-                    double iii = f.LastWriteTime.Subtract(DateTime.Now).TotalMilliseconds;
+                    double lastWriteOffsetMs = f.LastWriteTime.Subtract(DateTime.Now).TotalMilliseconds;
                     // Waits until the last write time is more than 20 ms in the past and the file
                     // is no longer empty. Each try sleeps 1 ms, and it gives up after 1000 tries.
-                    while (!(iii < -20 && f.Length != 0) && counter++ < 1000)
+                    while (!(lastWriteOffsetMs < -20 && f.Length != 0) && counter++ < 1000)
                     {
                         f.Refresh();
-                        iii = f.LastWriteTime.Subtract(DateTime.Now).TotalMilliseconds;
+                        lastWriteOffsetMs = f.LastWriteTime.Subtract(DateTime.Now).TotalMilliseconds;
                         Thread.Sleep(1);
                     }
                     
@@ -1610,15 +1610,15 @@ namespace TouchKeyData
                         nameTmpFile = arrStr[1];
 
                         System.IO.FileInfo f = new FileInfo(pathTmpXml + nameTmpFile);
-                        double iii = f.LastWriteTime.Subtract(DateTime.Now).TotalMilliseconds;
+                        double lastWriteOffsetMs = f.LastWriteTime.Subtract(DateTime.Now).TotalMilliseconds;
                         // Same settle wait as in XMLChanged, here applied to the temporary copy:
                         // the last write must be over 20 ms old and the file must be non-empty,
                         // with at most 1000 tries. The counter is declared outside the while loop,
                         // so the 1000 tries are shared across every file this thread handles.
-                        while (!(iii < -20 && f.Length != 0) && counter++ < 1000)
+                        while (!(lastWriteOffsetMs < -20 && f.Length != 0) && counter++ < 1000)
                         {
                             f.Refresh();
-                            iii = f.LastWriteTime.Subtract(DateTime.Now).TotalMilliseconds;
+                            lastWriteOffsetMs = f.LastWriteTime.Subtract(DateTime.Now).TotalMilliseconds;
                             Thread.Sleep(0);
                         }
 
@@ -1853,10 +1853,10 @@ namespace TouchKeyData
                 {
                     return;
                 }
-                IEnumerator enumerator4 = XMLFileChanged.GetEnumerator();
-                while (enumerator4.MoveNext())
+                IEnumerator enumerator = XMLFileChanged.GetEnumerator();
+                while (enumerator.MoveNext())
                 {
-                    arrStr = (string[])enumerator4.Current;
+                    arrStr = (string[])enumerator.Current;
                     // The queue is enumerated, not dequeued, so the entry stays queued. If no
                     // entry matches, nameXML stays empty and no branch below matches it.
                     if (arrStr[1] == e.Name.ToLower())
@@ -1868,13 +1868,13 @@ namespace TouchKeyData
                     }
                 }
                 System.IO.FileInfo f = new FileInfo(e.FullPath);
-                double iii = f.LastWriteTime.Subtract(DateTime.Now).TotalMilliseconds;
+                double lastWriteOffsetMs = f.LastWriteTime.Subtract(DateTime.Now).TotalMilliseconds;
                 // Waits only while the file's last write time is in the future, with at most 1000
                 // tries.
-                while (iii > 0 && counter++ < 1000)
+                while (lastWriteOffsetMs > 0 && counter++ < 1000)
                 {
                     f.Refresh();
-                    iii = f.LastWriteTime.Subtract(DateTime.Now).TotalMilliseconds;
+                    lastWriteOffsetMs = f.LastWriteTime.Subtract(DateTime.Now).TotalMilliseconds;
                 }
                 ErrorLog(e.Name);
                 if (nameXML == "touchkey.xml")
@@ -2123,22 +2123,22 @@ namespace TouchKeyData
             String curDir = System.IO.Directory.GetCurrentDirectory();
             string fileStr = curDir + "\\xml\\startlayout.xml";
 
-            XmlTextReader xr2 = null;
+            XmlTextReader reader = null;
             System.IO.FileStream stream = null;
             try
             {
                 stream = new System.IO.FileStream(fileStr, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite, System.IO.FileShare.ReadWrite);
 
                 stream.Lock(0, stream.Length);
-                xr2 = new XmlTextReader(stream);
-                xr2.WhitespaceHandling = WhitespaceHandling.None;
+                reader = new XmlTextReader(stream);
+                reader.WhitespaceHandling = WhitespaceHandling.None;
 
-                while (xr2.Read())
+                while (reader.Read())
                 {
                     
-                    if (xr2.IsStartElement() && xr2.Name == "device" && xr2.GetAttribute("serialnumber") == serNum)
+                    if (reader.IsStartElement() && reader.Name == "device" && reader.GetAttribute("serialnumber") == serNum)
                     {
-                        activeLayout = xr2.ReadElementString();
+                        activeLayout = reader.ReadElementString();
                     }
                 }
 
@@ -2151,9 +2151,9 @@ namespace TouchKeyData
             }
             finally
             {
-                if (!(xr2 is null))
+                if (!(reader is null))
                 {
-                    xr2.Close();
+                    reader.Close();
                 }
             }
             return activeLayout;
@@ -2185,23 +2185,23 @@ namespace TouchKeyData
                     }
                 }
 
-                System.Xml.XmlNode z1;
+                System.Xml.XmlNode root;
                 XmlDocument xml = new XmlDocument();
-                XmlTextReader xr2 = null;
+                XmlTextReader reader = null;
                     
                 stream = new System.IO.FileStream(fileStr, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
-                xr2 = new XmlTextReader(stream);
-                xr2.WhitespaceHandling = WhitespaceHandling.None;
+                reader = new XmlTextReader(stream);
+                reader.WhitespaceHandling = WhitespaceHandling.None;
 
-                xml.Load(xr2);
+                xml.Load(reader);
                 XmlElement elm;
 
 
 
                 // Index 1 is taken as the root element, which holds when the file starts with an
                 // XML declaration, as the files written by CreateStartLayout do.
-                z1 = xml.ChildNodes[1];
-                foreach (XmlNode xn in z1.ChildNodes)
+                root = xml.ChildNodes[1];
+                foreach (XmlNode xn in root.ChildNodes)
                 {
                     if (xn.Name == "device")
                     {
