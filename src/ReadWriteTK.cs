@@ -53,46 +53,46 @@ namespace TouchKeyData
 
         #region public methods
 
-        [DllImport("TKInterface.dll", EntryPoint = "FindTouchkeyDevices", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl), ]
+        [DllImport("TKInterface.dll", EntryPoint = "FindTouchkeyDevices", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
         public static extern bool FindTouchkeyDevices(ushort TouchkeyVID, ushort TouchkeyPID, ushort ObvizaVID, ushort ObvizaPID);
 
-        [DllImport("TKInterface.dll", EntryPoint = "FindTouchkeyDeviceBySerialnumber", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl), ]
+        [DllImport("TKInterface.dll", EntryPoint = "FindTouchkeyDeviceBySerialnumber", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
         public static extern bool FindTouchkeyDeviceBySerialnumber(string SerialNum);
 
         [DllImport("TKInterface.dll", EntryPoint = "OpenLCD", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
         public static extern int OpenLCD(ref LCD_DATA lcdData);
         
-        [DllImport("TKInterface.dll", EntryPoint = "SetAllLCDLayer", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl), ]
+        [DllImport("TKInterface.dll", EntryPoint = "SetAllLCDLayer", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
         public static extern bool SetAllLCDLayer(int handle, [In] LAYER_DATA_TRANS[] pointArray);
 
-        [DllImport("TKInterface.dll", EntryPoint = "SetLCDLayer", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl), ]
+        [DllImport("TKInterface.dll", EntryPoint = "SetLCDLayer", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
         public static extern bool SetLCDLayer(int handle, [In] LAYER_DATA_TRANS pointArray, bool bshow);
 
-        [DllImport("TKInterface.dll", EntryPoint = "OpenKeyboardBySerialnumber", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl), ]
+        [DllImport("TKInterface.dll", EntryPoint = "OpenKeyboardBySerialnumber", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
         public static extern int OpenKeyboardBySerialnumber(ref KEYBOARD_DATA kbdData);
 
-        [DllImport("TKInterface.dll", EntryPoint = "SetAllGraphics", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl), ]
+        [DllImport("TKInterface.dll", EntryPoint = "SetAllGraphics", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
         public static extern bool SetAllGraphics(int handle, [In] GRAPHIC_TRANS[] pointArray);
         
-        [DllImport("TKInterface.dll", EntryPoint = "SetAllTextFields", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl), ]
+        [DllImport("TKInterface.dll", EntryPoint = "SetAllTextFields", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
         public static extern bool SetAllTextFields(int handle, [In] TEXT_TRANS[] pointArray);
 
-        [DllImport("TKInterface.dll", EntryPoint = "SetTextField", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl), ]
+        [DllImport("TKInterface.dll", EntryPoint = "SetTextField", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
         public static extern bool SetTextField(int handle, [In] TEXT_TRANS texttrans);
 
-        [DllImport("TKInterface.dll", EntryPoint = "SetGraphic", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl), ]
+        [DllImport("TKInterface.dll", EntryPoint = "SetGraphic", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
         public static extern bool SetGraphic(int handle, [In] GRAPHIC_TRANS graphictrans);
 
-        [DllImport("TKInterface.dll", EntryPoint = "CloseLCD", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl), ]
+        [DllImport("TKInterface.dll", EntryPoint = "CloseLCD", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
         public static extern bool CloseLCD(int handle);
 
-        [DllImport("TKInterface.dll", EntryPoint = "CloseKB", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl), ]
+        [DllImport("TKInterface.dll", EntryPoint = "CloseKB", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
         public static extern bool CloseKB(int handle);
         
-        [DllImport("TKInterface.dll", EntryPoint = "ReadLCDVersion", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl), ]
+        [DllImport("TKInterface.dll", EntryPoint = "ReadLCDVersion", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
         public static extern bool ReadLCDVersion();
                 
-        [DllImport("TKInterface.dll", EntryPoint = "SetDebugVersion", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl), ]
+        [DllImport("TKInterface.dll", EntryPoint = "SetDebugVersion", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
         public static extern bool SetDebugVersion();
         
         /// <summary>
