@@ -1561,9 +1561,9 @@ namespace TouchKeyData
                     }
                 }
             }
-            catch (Exception f)
+            catch (Exception ex)
             {
-                ErrorLog(f.Message);
+                ErrorLog(ex.Message);
             }
 
 
@@ -1818,9 +1818,9 @@ namespace TouchKeyData
                     mutTmpFile.ReleaseMutex();
                     
                 }
-                catch (Exception f)
+                catch (Exception ex)
                 {
-                    ErrorLog(f.Message);
+                    ErrorLog(ex.Message);
                 }
                 Thread.Sleep(1);
             }
@@ -2049,9 +2049,9 @@ namespace TouchKeyData
                     }
                 }
             }
-            catch (Exception f)
+            catch (Exception ex)
             {
-                ErrorLog(f.Message);
+                ErrorLog(ex.Message);
             }
             finally
             {
